@@ -8,7 +8,7 @@ namespace Quest.LogReader.SqlServer.PSSnapIn
     /// Lets InstallUtil register this snap-in so it can be added with Add-PSSnapin.
     /// </summary>
     [RunInstaller(true)]
-    public class LogReaderSS_SnapIn : PSSnapIn
+    public class LogReaderSS_SnapIn : System.Management.Automation.PSSnapIn
     {
         #region Constructors
 

@@ -1,0 +1,47 @@
+namespace Quest.LogReader.SqlServer.PL
+{
+    /// <summary>
+    /// What is needed to connect to a SQL Server instance and one of its databases.
+    /// </summary>
+    public class ConnectParams
+    {
+        private string m_server = string.Empty;
+        private string m_database = string.Empty;
+        private bool m_ntAuth;
+        private string m_login = string.Empty;
+        private string m_password = string.Empty;
+
+        public string Server
+        {
+            get { return m_server; }
+            set { m_server = value; }
+        }
+
+        public string Database
+        {
+            get { return m_database; }
+            set { m_database = value; }
+        }
+
+        /// <summary>
+        /// True for Windows authentication; Login and Password are used otherwise.
+        /// </summary>
+        public bool NTAuth
+        {
+            get { return m_ntAuth; }
+            set { m_ntAuth = value; }
+        }
+
+        public string Login
+        {
+            get { return m_login; }
+            set { m_login = value; }
+        }
+
+        public string Password
+        {
+            get { return m_password; }
+            set { m_password = value; }
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using Xunit;
+
+namespace Quest.LogReader.SqlServer.Tests
+{
+    /// <summary>
+    /// Runs PowerShell script as a user types it, in a runspace that has imported the built module.
+    /// </summary>
+    internal static class Shell
+    {
+        /// <summary>
+        /// Runs the script with $ErrorActionPreference 'Stop', so a cmdlet's error throws.
+        /// </summary>
+        public static Collection<PSObject> Run(string script)
+        {
+            InitialSessionState state = InitialSessionState.CreateDefault2();
+            state.ImportPSModule(Path.Combine(AppContext.BaseDirectory, "Quest.LogReader.SqlServer.dll"));
+            using (Runspace runspace = RunspaceFactory.CreateRunspace(state))
+            using (PowerShell ps = PowerShell.Create())
+            {
+                runspace.Open();
+                ps.Runspace = runspace;
+                return ps.AddScript("$ErrorActionPreference = 'Stop'\n" + script).Invoke();
+            }
+        }
+
+        /// <summary>
+        /// The message of the error that the script ends in.
+        /// </summary>
+        public static string Error(string script)
+        {
+            return Assert.ThrowsAny<RuntimeException>(() => Run(script)).Message;
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "qlr-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
