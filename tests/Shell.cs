@@ -13,6 +13,16 @@ namespace Quest.LogReader.SqlServer.Tests
     internal static class Shell
     {
         /// <summary>
+        /// The stand-in SQL Server's root folder, one for the whole test run.
+        /// </summary>
+        public static readonly string SqlServerDir = NewFolder();
+
+        static Shell()
+        {
+            Environment.SetEnvironmentVariable("QLR_SQLSERVER_DIR", SqlServerDir);
+        }
+
+        /// <summary>
         /// Runs the script with $ErrorActionPreference 'Stop', so a cmdlet's error throws.
         /// </summary>
         public static Collection<PSObject> Run(string script)
@@ -34,6 +44,16 @@ namespace Quest.LogReader.SqlServer.Tests
         public static string Error(string script)
         {
             return Assert.ThrowsAny<RuntimeException>(() => Run(script)).Message;
+        }
+
+        /// <summary>
+        /// Makes a stand-in SQL Server instance and returns its server name.
+        /// </summary>
+        public static string NewInstance()
+        {
+            string name = "SRV" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Directory.CreateDirectory(Path.Combine(SqlServerDir, name));
+            return name;
         }
 
         public static string NewFolder()

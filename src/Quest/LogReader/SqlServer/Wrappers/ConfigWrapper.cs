@@ -74,6 +74,24 @@ namespace Quest.LogReader.SqlServer.Wrappers
         }
 
         /// <summary>
+        /// Copies the sign-in details of the registered server named cp.Server (in any case) into
+        /// cp; its server and database stay as they are.
+        /// </summary>
+        public void LoadConnectionInfo(ConnectParams cp)
+        {
+            ServerWrapper found = m_servers.Find(delegate(ServerWrapper s)
+            {
+                return string.Equals(s.Name, cp.Server, StringComparison.OrdinalIgnoreCase);
+            });
+            if (found == null)
+                throw new Exception(string.Format("The server '{0}' is not registered.", cp.Server));
+
+            cp.NTAuth = found.ConnectParams.NTAuth;
+            cp.Login = found.ConnectParams.Login;
+            cp.Password = found.ConnectParams.Password;
+        }
+
+        /// <summary>
         /// Writes the file, creating it and its folder when they do not exist.
         /// </summary>
         public void Save()
