@@ -1,6 +1,7 @@
 using System;
 using System.Management;
 using System.Management.Automation;
+using System.Management.Automation.Host;
 using System.Management.Automation.Runspaces;
 using System.Security;
 using System.IO;
@@ -35,7 +36,6 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
             List<string> result = new List<string>();
             ProviderInfo provider;
             Collection<string> resolvedPaths;
-            string path;
             foreach (string pathPattern in paths)
             {
                 resolvedPaths = GetResolvedProviderPathFromPSPath(pathPattern, out provider);
@@ -45,12 +45,10 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
                     // may be shorter than the input, or empty.
                     if (File.Exists(filePath))
                     {
-                        // Paths are lowercased before the duplicate check, so two patterns naming
-                        // the same file in different case yield one entry. The returned paths are
-                        // lowercase, not as typed.
-                        path = filePath.ToLower();
-                        if (!result.Contains(path))
-                            result.Add(path);
+                        // The duplicate check ignores case, so two patterns naming the same file
+                        // in different case yield one entry; each path is returned as resolved.
+                        if (!result.Exists(p => String.Equals(p, filePath, StringComparison.OrdinalIgnoreCase)))
+                            result.Add(filePath);
                     }
                 }
             }
