@@ -168,5 +168,12 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
             m_currRecord = record;
             m_lockerWrite.Set();
         }
+
+        private object readRecord()
+        {
+            m_lockerRead.Set();
+            m_lockerWrite.WaitOne();
+            return m_currRecord;
+        }
     }
 }

@@ -12,10 +12,10 @@ namespace Quest.LogReader.SqlServer.Tests
         /// Transaction 1 inserts and updates (committed), 2 deletes (aborted), 3 deletes (committed)
         /// in a second virtual log file.
         /// </summary>
-        private static readonly string[] s_log =
+        internal static readonly string[] s_log =
         {
             Rec("00000010:00000001:0001", "10:00:00", "0000:0001", "LOP_BEGIN_XACT", "", "AddOrder"),
-            Rec("00000010:00000001:0002", "10:00:01", "0000:0001", "LOP_INSERT_ROWS", "dbo.Orders", "id=1"),
+            Rec("00000010:00000001:0002", "10:00:01", "0000:0001", "LOP_INSERT_ROWS", "dbo.Orders", "id=1, name=\"<b>\""),
             Rec("00000010:00000001:0003", "10:00:02", "0000:0001", "LOP_MODIFY_ROW", "dbo.Orders", "id=1"),
             Rec("00000010:00000001:0004", "10:00:03", "0000:0001", "LOP_COMMIT_XACT"),
             Rec("00000010:00000002:0001", "11:00:00", "0000:0002", "LOP_BEGIN_XACT", "", "DropOrder"),
@@ -38,7 +38,7 @@ namespace Quest.LogReader.SqlServer.Tests
             return path;
         }
 
-        private string Online()
+        internal static string Online()
         {
             string server = Shell.NewInstance();
             File.WriteAllLines(Path.Combine(Shell.SqlServerDir, server, "Sales.ldf"), s_log);

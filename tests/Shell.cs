@@ -28,7 +28,9 @@ namespace Quest.LogReader.SqlServer.Tests
         public static Collection<PSObject> Run(string script)
         {
             InitialSessionState state = InitialSessionState.CreateDefault2();
-            state.ImportPSModule(Path.Combine(AppContext.BaseDirectory, "Quest.LogReader.SqlServer.dll"));
+            // The SDK ships no module manifests for Linux: Set-Location and its kin come from their dll.
+            state.ImportPSModule(Path.Combine(AppContext.BaseDirectory, "Microsoft.PowerShell.Commands.Management.dll"),
+                Path.Combine(AppContext.BaseDirectory, "Quest.LogReader.SqlServer.dll"));
             using (Runspace runspace = RunspaceFactory.CreateRunspace(state))
             using (PowerShell ps = PowerShell.Create())
             {
