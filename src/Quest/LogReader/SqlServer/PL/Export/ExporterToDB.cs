@@ -15,6 +15,7 @@ namespace Quest.LogReader.SqlServer.PL.Export
         private ConnectParams m_connectParams;
         private string m_table;
         private SqlConnection m_connection;
+        private string m_insert;
 
         public ExporterToDB(bool full, ConnectParams connectParams, string table)
             : base(full)
@@ -41,6 +42,9 @@ namespace Quest.LogReader.SqlServer.PL.Export
 
         protected override void WriteColumns(PropertyInfo[] columns)
         {
+            m_insert = "INSERT INTO " + Quote(m_table) + " (" + string.Join(", ", columns.Select(c => Quote(c.Name))) +
+                ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")";
+
             // A query that fails tells that the table does not exist, on SQL Server and elsewhere.
             try
             {
@@ -55,8 +59,7 @@ namespace Quest.LogReader.SqlServer.PL.Export
 
         protected override void WriteRow(PropertyInfo[] columns, object[] values)
         {
-            Execute("INSERT INTO " + Quote(m_table) + " (" + string.Join(", ", columns.Select(c => Quote(c.Name))) +
-                ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")", values);
+            Execute(m_insert, values);
         }
 
         protected override void Close()
