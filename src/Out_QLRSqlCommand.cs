@@ -24,6 +24,7 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
 
         private Exception m_exportException;
         private bool m_exportFinished;
+        private volatile bool m_stopped;
 
 		/// <summary>
 		/// Each derived cmdlet supplies the exporter; it is called from BeginProcessing, so a
@@ -157,9 +158,14 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
 
         protected override void StopProcessing()
         {
-            // Stopping with Ctrl+C runs the same shutdown, so the export thread is told input has
-            // ended and is awaited.
-            EndProcessing();
+            // Ctrl+C only marks the stop and wakes the export thread, which then ends as at the end
+            // of input; the hand-over and the events stay with the pipeline thread.
+            m_stopped = true;
+            lock (this)
+            {
+                if (m_lockerWrite != null && !m_exportFinished)
+                    m_lockerWrite.Set();
+            }
         }
 
         private void writeRecord(object record)
@@ -172,8 +178,9 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
         private object readRecord()
         {
             m_lockerRead.Set();
-            m_lockerWrite.WaitOne();
-            return m_currRecord;
+            if (!m_stopped)
+                m_lockerWrite.WaitOne();
+            return m_stopped ? null : m_currRecord;
         }
     }
 }

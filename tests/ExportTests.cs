@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
@@ -52,6 +53,37 @@ namespace Quest.LogReader.SqlServer.Tests
             Assert.Equal(10, records.Length);
             Assert.Equal("00000010:00000001:0002", (string)records[1].Element("LSN"));
             Assert.Null(records[1].Element("Data"));
+        }
+
+        /// <summary>
+        /// Ctrl+C before the first record and while records flow: the pipeline stops and the export
+        /// thread closes the file, its last line whole.
+        /// </summary>
+        [Fact]
+        public void CtrlCEndsTheExportAndClosesTheFile()
+        {
+            string file = Path.Combine(m_folder, "early.csv");
+            Assert.True(Shell.Stop($"& {{ begin {{ [IO.File]::Create('{file}.begun').Close(); [Threading.Thread]::Sleep(2000) }} process {{ $_ }} }} | Out-QLRSqlCsv '{file}'",
+                () => File.Exists(file + ".begun")), "Out-QLRSqlCsv hangs on Ctrl+C");
+            Assert.Empty(ReadWhenClosed(file));
+
+            file = Path.Combine(m_folder, "stopped.csv");
+            Assert.True(Shell.Stop($"& {{ foreach ($i in 1..10000000) {{ [Version]::new(1, $i) }} }} | Out-QLRSqlCsv '{file}'",
+                () => File.Exists(file) && new FileInfo(file).Length > 0), "Out-QLRSqlCsv hangs on Ctrl+C");
+            string[] lines = ReadWhenClosed(file);
+            Assert.Equal("Major,Minor,Build,Revision,MajorRevision,MinorRevision", lines[0]);
+            Assert.Equal($"1,{lines.Length - 1},-1,-1,-1,-1", lines[^1]);
+        }
+
+        private static string[] ReadWhenClosed(string file)
+        {
+            string[] lines = null;
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try { lines = File.ReadAllLines(file); return true; }
+                catch (IOException) { return false; }
+            }, TimeSpan.FromSeconds(10)), "the export file stays open");
+            return lines;
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Quest.LogReader.SqlServer.Tests
@@ -27,17 +29,38 @@ namespace Quest.LogReader.SqlServer.Tests
         /// </summary>
         public static Collection<PSObject> Run(string script)
         {
-            InitialSessionState state = InitialSessionState.CreateDefault2();
-            // The SDK ships no module manifests for Linux: Set-Location and its kin come from their dll.
-            state.ImportPSModule(Path.Combine(AppContext.BaseDirectory, "Microsoft.PowerShell.Commands.Management.dll"),
-                Path.Combine(AppContext.BaseDirectory, "Quest.LogReader.SqlServer.dll"));
-            using (Runspace runspace = RunspaceFactory.CreateRunspace(state))
+            using (Runspace runspace = RunspaceFactory.CreateRunspace(State()))
             using (PowerShell ps = PowerShell.Create())
             {
                 runspace.Open();
                 ps.Runspace = runspace;
                 return ps.AddScript("$ErrorActionPreference = 'Stop'\n" + script).Invoke();
             }
+        }
+
+        /// <summary>
+        /// Starts the script, stops it as Ctrl+C does once the condition holds, and tells whether it
+        /// then ended within 30 seconds.
+        /// </summary>
+        public static bool Stop(string script, Func<bool> condition)
+        {
+            PowerShell ps = PowerShell.Create(State());
+            ps.AddScript(script).BeginInvoke();
+            SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(30));
+            bool stopped = Task.Run(ps.Stop).Wait(TimeSpan.FromSeconds(30));
+            // A pipeline that hangs is left as it is: disposing it would hang too.
+            if (stopped)
+                ps.Dispose();
+            return stopped;
+        }
+
+        private static InitialSessionState State()
+        {
+            InitialSessionState state = InitialSessionState.CreateDefault2();
+            // The SDK ships no module manifests for Linux: Set-Location and its kin come from their dll.
+            state.ImportPSModule(Path.Combine(AppContext.BaseDirectory, "Microsoft.PowerShell.Commands.Management.dll"),
+                Path.Combine(AppContext.BaseDirectory, "Quest.LogReader.SqlServer.dll"));
+            return state;
         }
 
         /// <summary>
