@@ -234,7 +234,7 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
             m_progress.PercentComplete = 0;
             m_progress.StatusDescription = "Step " + (m_stepIndex + 1).ToString() +
                 " of " + m_stepCount.ToString() +
-                " (" + 0.ToString() + "% completed).";
+                " (" + m_progress.PercentComplete.ToString() + "% completed).";
             WriteProgress(m_progress);
         }
 
@@ -272,7 +272,7 @@ namespace Quest.LogReader.SqlServer.PSSnapIn.Commands
             m_progress.PercentComplete = 100;
             m_progress.StatusDescription = "Step " + (m_stepIndex + 1).ToString() +
                 " of " + m_stepCount.ToString() +
-                " (" + 100.ToString() + "% completed).";
+                " (" + m_progress.PercentComplete.ToString() + "% completed).";
         }
 
         //
