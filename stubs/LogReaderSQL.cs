@@ -136,7 +136,7 @@ namespace Quest.LogReader.SqlServer.PL
                         throw new Exception(message);
                 }
 
-                LogRecord record = new LogRecord(fields, time, fileID);
+                LogRecord record = new LogRecord(fields, time);
                 m_records.Add(record);
                 fileRecords.Add(record);
             }

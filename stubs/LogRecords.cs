@@ -15,13 +15,11 @@ namespace Quest.LogReader.SqlServer.PL
     {
         private string[] m_fields;
         private DateTime m_time;
-        private int m_fileID;
 
-        internal LogRecord(string[] fields, DateTime time, int fileID)
+        internal LogRecord(string[] fields, DateTime time)
         {
             m_fields = fields;
             m_time = time;
-            m_fileID = fileID;
         }
 
         public string LSN { get { return m_fields[0]; } }
@@ -31,9 +29,6 @@ namespace Quest.LogReader.SqlServer.PL
         public string Object { get { return m_fields[4]; } }
         [Browsable(false)]
         public string Data { get { return m_fields[5]; } }
-
-        /// <summary>The log file the record was read from.</summary>
-        internal int FileID { get { return m_fileID; } }
     }
 
     /// <summary>
